@@ -209,17 +209,16 @@ namespace UnityEngine
                     }
                     else
                     {
-                        SendToObject(a.gameObject, "OnCollisionStay", Contact(a, b));
-                        SendToObject(b.gameObject, "OnCollisionStay", Contact(b, a));
+                        SendToObject(a.gameObject, "OnCollisionStay", Contact(b));
+                        SendToObject(b.gameObject, "OnCollisionStay", Contact(a));
                     }
                 }
             }
         }
 
-        private static Collision Contact(Collider self, Collider other)
+        private static Collision Contact(Collider other)
         {
-            ContactPoint point = new ContactPoint { thisCollider = self, otherCollider = other, point = other.ClosestPoint(self.transform.position) };
-            return new Collision { collider = other, contacts = new[] { point } };
+            return new Collision { contacts = new[] { new ContactPoint { otherCollider = other } } };
         }
     }
 }

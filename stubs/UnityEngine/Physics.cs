@@ -12,20 +12,16 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public float distance;
-        public Vector3 point;
         public Collider collider;
     }
 
     public struct ContactPoint
     {
-        public Collider thisCollider;
         public Collider otherCollider;
-        public Vector3 point;
     }
 
     public class Collision
     {
-        public Collider collider;
         public ContactPoint[] contacts;
     }
 
@@ -171,7 +167,7 @@ namespace UnityEngine
                 if (c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
                 float d = c.RayDistance(origin, dir);
                 if (d < 0f || d > maxDistance || (found && d >= hitInfo.distance)) continue;
-                hitInfo = new RaycastHit { distance = d, point = origin + dir * d, collider = c };
+                hitInfo = new RaycastHit { distance = d, collider = c };
                 found = true;
             }
             return found;
