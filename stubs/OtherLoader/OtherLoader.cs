@@ -14,13 +14,14 @@ namespace OtherLoader
         {
             foreach (string names in new[] { loadFirst, loadAny, loadLast })
             {
-                foreach (string bundleName in names.Split(','))
+                foreach (string listed in names.Split(','))
                 {
-                    if (bundleName.Trim().Length == 0) continue;
-                    AssetBundle bundle = AssetBundle.LoadFromFile(Path.Combine(path, bundleName.Trim()));
-                    Logger.LogInfo(bundle == null
-                        ? guid + ": bundle " + bundleName.Trim() + " failed to load"
-                        : guid + ": bundle " + bundleName.Trim() + " loaded, " + bundle.GetAllAssetNames().Length + " assets");
+                    string bundleName = listed.Trim();
+                    if (bundleName.Length == 0) continue;
+                    AssetBundle bundle = AssetBundle.LoadFromFile(Path.Combine(path, bundleName));
+                    Logger.LogInfo(guid + ": bundle " + bundleName + (bundle == null
+                        ? " failed to load"
+                        : " loaded, " + bundle.GetAllAssetNames().Length + " assets"));
                 }
             }
         }

@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -37,13 +36,13 @@ namespace UnityEngine
         /// <summary>Clones a GameObject, its components and children, as "name(Clone)" at the pose.</summary>
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
         {
-            GameObject source = original is Component ? ((Component)original).gameObject : (GameObject)original;
+            GameObject source = (GameObject)original;
             GameObject clone = source.CloneInactive(null);
             clone.name = source.name + "(Clone)";
             clone.transform.position = position;
             clone.transform.rotation = rotation;
             clone.SetActive(source.activeSelf);
-            return original is Component ? (Object)clone.GetComponent(original.GetType()) : clone;
+            return clone;
         }
 
         /// <summary>T's components on active scene objects.</summary>
@@ -111,11 +110,6 @@ namespace UnityEngine
         public T GetComponent<T>() where T : class
         {
             return m_components.OfType<T>().FirstOrDefault();
-        }
-
-        internal Component GetComponent(Type type)
-        {
-            return m_components.FirstOrDefault(type.IsInstanceOfType);
         }
 
         public void SetActive(bool value)
@@ -211,7 +205,7 @@ namespace UnityEngine
             foreach (Transform child in t.m_children) CollectInChildren(child, includeInactive, found);
         }
 
-        internal virtual Component CloneUnattached()
+        internal Component CloneUnattached()
         {
             Component clone = (Component)MemberwiseClone();
             clone.m_awoken = clone.m_started = false;
