@@ -302,7 +302,8 @@ public class PIPScopeAngleAttach : MonoBehaviour
             }
             catch
             {
-                // ignore if runtime data not ready
+                // runtime data not ready: cache nothing, so the next frame tries again
+                return;
             }
         }
 

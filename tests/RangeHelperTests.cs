@@ -163,6 +163,9 @@ public class BallisticsHelperTests : SceneTest
         float drop;
         Assert.True(PIPScopeBallisticsHelper.TrySimulateDropAtDistance(data, Vector3.forward, 100f, 900, out drop));
         Assert.Equal(5.0031f, drop, 3);
+        // Aimed up at 0.75 (80 m/s across, 60 m/s up): 63 steps reach 100 m, the drop is below the bore line.
+        Assert.True(PIPScopeBallisticsHelper.TrySimulateDropAtDistance(data, new Vector3(0f, 0.6f, 0.8f), 100f, 900, out drop));
+        Assert.Equal(9.81f * 0.0004f * 63f * 32f, drop, 3);
         Assert.Equal(0.5729f, PIPScopeBallisticsHelper.DropToElevationAngleDegrees(1f, 100f), 3);
     }
 

@@ -146,8 +146,11 @@ namespace MelteRen
             // straight-up direction it falls back to straight-line distance.
             Vector3 flatForward = Vector3.ProjectOnPlane(muzzleForward, Vector3.up);
             bool useDownrange = flatForward.sqrMagnitude > 0.0001f;
+            // Rise of the bore line per metre downrange (0 when straight up).
+            float boreSlope = 0f;
             if (useDownrange)
             {
+                boreSlope = muzzleForward.y / flatForward.magnitude;
                 flatForward.Normalize();
             }
 
@@ -167,13 +170,13 @@ namespace MelteRen
                 float travelled = useDownrange ? Vector3.Dot(position, flatForward) : position.magnitude;
                 if (travelled >= targetDistanceMeters)
                 {
-                    // Drop is positive when the projectile is below the line of the muzzle.
-                    dropMeters = -position.y;
+                    // Drop is positive when the projectile is below the bore line.
+                    dropMeters = travelled * boreSlope - position.y;
                     return true;
                 }
             }
 
-            dropMeters = -position.y;
+            dropMeters = Vector3.Dot(position, flatForward) * boreSlope - position.y;
             return false;
         }
 

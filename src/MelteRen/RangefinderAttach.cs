@@ -253,7 +253,7 @@ namespace MelteRen
             if (toTarget.sqrMagnitude < 0.0001f) return;
 
             Quaternion worldLook = Quaternion.LookRotation(toTarget);
-            Quaternion localLook = Quaternion.identity;
+            Quaternion localLook = worldLook;
             if (AngleChild.parent != null)
             {
                 localLook = Quaternion.Inverse(AngleChild.parent.rotation) * worldLook;
