@@ -471,8 +471,7 @@ public class PIPScopeAngleAttach : MonoBehaviour
             // Unity's X euler is positive when pitching down, so it is negated to make the
             // vertical component positive upward. Here useFrontLens is always false, so the factor
             // is always 1.
-            Vector2 result = new Vector2(euler.y, -euler.x * (!useFrontLens ? 1f : -1f));
-            return result;
+            return new Vector2(euler.y, -euler.x * (!useFrontLens ? 1f : -1f));
         }
         else
         {
@@ -676,9 +675,9 @@ public class PIPScopeAngleAttach : MonoBehaviour
         // The ray length is capped at 9999 m. A miss reports the full cap as the laser range.
         maxD = Mathf.Min(maxD, 9999f);
 
-        Transform fx = (LaserPoint != null) ? LaserPoint : this.transform;
+        Transform laserOrigin = (LaserPoint != null) ? LaserPoint : this.transform;
         RaycastHit hit;
-        float laserDist = Physics.Raycast(fx.position, fx.forward, out hit, maxD, LM_LaserPoint) ? hit.distance : maxD;
+        float laserDist = Physics.Raycast(laserOrigin.position, laserOrigin.forward, out hit, maxD, LM_LaserPoint) ? hit.distance : maxD;
 
         // prefer controller zero distance if present
         float baseDistance = 0f;
@@ -690,7 +689,7 @@ public class PIPScopeAngleAttach : MonoBehaviour
         else
         {
             // fallback: use rolling average of laser distances (limited window)
-            float measured = Physics.Raycast(fx.position, fx.forward, out hit, maxD, LM_LaserPoint) ? hit.distance : maxD;
+            float measured = Physics.Raycast(laserOrigin.position, laserOrigin.forward, out hit, maxD, LM_LaserPoint) ? hit.distance : maxD;
             // Keeps at most 10 samples. After the list fills, the oldest slot is overwritten in
             // turn, so the display is the mean of the last 10 frames.
             if (m_distances.Count < 10)
@@ -714,8 +713,7 @@ public class PIPScopeAngleAttach : MonoBehaviour
                 {
                     sum += m_distances[i];
                 }
-                sum /= m_distances.Count;
-                baseDistance = sum;
+                baseDistance = sum / m_distances.Count;
             }
         }
 
@@ -725,33 +723,33 @@ public class PIPScopeAngleAttach : MonoBehaviour
             // point. For example, 45.3 becomes "4 5.3 m".
             if (baseDistance < 100f)
             {
-                string text = baseDistance.ToString("f1");
-                string text2 = string.Empty;
-                for (int i = 0; i < text.Length; i++)
+                string rangeString = baseDistance.ToString("f1");
+                string spacedRange = string.Empty;
+                for (int i = 0; i < rangeString.Length; i++)
                 {
-                    text2 += text[i];
-                    if (i + 1 < text.Length && text[i] != '.' && text[i + 1] != '.')
+                    spacedRange += rangeString[i];
+                    if (i + 1 < rangeString.Length && rangeString[i] != '.' && rangeString[i + 1] != '.')
                     {
-                        text2 += " ";
+                        spacedRange += " ";
                     }
                 }
-                RangeText.text = text2 + " m";
+                RangeText.text = spacedRange + " m";
             }
             else
             {
                 // At 100 m or more, rounding to whole metres spaces every digit, so 300 becomes "3
                 // 0 0 m".
-                string text3 = baseDistance.ToString("f0");
-                string text4 = string.Empty;
-                for (int j = 0; j < text3.Length; j++)
+                string rangeString = baseDistance.ToString("f0");
+                string spacedRange = string.Empty;
+                for (int i = 0; i < rangeString.Length; i++)
                 {
-                    text4 += text3[j];
-                    if (j + 1 < text3.Length)
+                    spacedRange += rangeString[i];
+                    if (i + 1 < rangeString.Length)
                     {
-                        text4 += " ";
+                        spacedRange += " ";
                     }
                 }
-                RangeText.text = text4 + " m";
+                RangeText.text = spacedRange + " m";
             }
 
             RangeText.gameObject.SetActive(true);
@@ -761,31 +759,31 @@ public class PIPScopeAngleAttach : MonoBehaviour
         {
             if (laserDist < 100f)
             {
-                string text5 = laserDist.ToString("f1");
-                string text6 = string.Empty;
-                for (int k = 0; k < text5.Length; k++)
+                string laserString = laserDist.ToString("f1");
+                string spacedLaser = string.Empty;
+                for (int i = 0; i < laserString.Length; i++)
                 {
-                    text6 += text5[k];
-                    if (k + 1 < text5.Length && text5[k] != '.' && text5[k + 1] != '.')
+                    spacedLaser += laserString[i];
+                    if (i + 1 < laserString.Length && laserString[i] != '.' && laserString[i + 1] != '.')
                     {
-                        text6 += " ";
+                        spacedLaser += " ";
                     }
                 }
-                LaserRangeText.text = text6 + " m";
+                LaserRangeText.text = spacedLaser + " m";
             }
             else
             {
-                string text7 = laserDist.ToString("f0");
-                string text8 = string.Empty;
-                for (int l = 0; l < text7.Length; l++)
+                string laserString = laserDist.ToString("f0");
+                string spacedLaser = string.Empty;
+                for (int i = 0; i < laserString.Length; i++)
                 {
-                    text8 += text7[l];
-                    if (l + 1 < text7.Length)
+                    spacedLaser += laserString[i];
+                    if (i + 1 < laserString.Length)
                     {
-                        text8 += " ";
+                        spacedLaser += " ";
                     }
                 }
-                LaserRangeText.text = text8 + " m";
+                LaserRangeText.text = spacedLaser + " m";
             }
 
             LaserRangeText.gameObject.SetActive(true);
@@ -799,21 +797,21 @@ public class PIPScopeAngleAttach : MonoBehaviour
             // the applied angle whenever AngleMultiplier is not 1.
             float scopeDeg = -m_cachedRotatedZero.y * (!m_cachedUseFrontLens ? 1f : -1f);
 
-            string text9 = reticleDeg.ToString("f1");
-            string text10 = string.Empty;
-            for (int m = 0; m < text9.Length; m++)
+            string angleString = reticleDeg.ToString("f1");
+            string spacedAngle = string.Empty;
+            for (int i = 0; i < angleString.Length; i++)
             {
-                text10 += text9[m];
+                spacedAngle += angleString[i];
                 // Every character is spaced here, including the point and the sign, so -1.5
                 // becomes "- 1 . 5".
-                if (m + 1 < text9.Length)
+                if (i + 1 < angleString.Length)
                 {
-                    text10 += " ";
+                    spacedAngle += " ";
                 }
             }
 
             bool isReticleMode = PScopeController != null && PScopeController.ZeroingMode == ZeroingMode.Reticle;
-            AngleText.text = (isReticleMode ? "Mode: Reticle\n" : "Mode: Scope\n") + text10 + "°  (raw: " + scopeDeg.ToString("f2") + "°, applied: " + m_cachedAngleX.ToString("f2") + "°)";
+            AngleText.text = (isReticleMode ? "Mode: Reticle\n" : "Mode: Scope\n") + spacedAngle + "°  (raw: " + scopeDeg.ToString("f2") + "°, applied: " + m_cachedAngleX.ToString("f2") + "°)";
             AngleText.gameObject.SetActive(true);
         }
     }
