@@ -97,34 +97,34 @@ namespace MelteRen
                 float avg = 0f;
                 int i;
                 for (i = 0; i < m_distances.Count; i++) avg += m_distances[i];
-                avg = avg / (float)m_distances.Count;
+                avg = avg / m_distances.Count;
 
                 if (avg < 100f)
                 {
                     // Under 100 m, one decimal is shown; digits are spaced apart except next to
                     // the point. Example: 42.7 becomes "4 2.7".
-                    string s = avg.ToString("f1");
-                    string outStr = string.Empty;
-                    for (i = 0; i < s.Length; i++)
+                    string rangeString = avg.ToString("f1");
+                    string spacedRange = string.Empty;
+                    for (i = 0; i < rangeString.Length; i++)
                     {
-                        outStr += s[i];
-                        if (i + 1 < s.Length && s[i] != '.' && s[i + 1] != '.')
-                            outStr += " ";
+                        spacedRange += rangeString[i];
+                        if (i + 1 < rangeString.Length && rangeString[i] != '.' && rangeString[i + 1] != '.')
+                            spacedRange += " ";
                     }
-                    SetRangeText(outStr);
+                    SetRangeText(spacedRange);
                 }
                 else
                 {
-                    string s2 = avg.ToString("f0");
-                    string outStr2 = string.Empty;
+                    string rangeString = avg.ToString("f0");
+                    string spacedRange = string.Empty;
                     int j;
-                    for (j = 0; j < s2.Length; j++)
+                    for (j = 0; j < rangeString.Length; j++)
                     {
-                        outStr2 += s2[j];
-                        if (j + 1 < s2.Length)
-                            outStr2 += " ";
+                        spacedRange += rangeString[j];
+                        if (j + 1 < rangeString.Length)
+                            spacedRange += " ";
                     }
-                    SetRangeText(outStr2);
+                    SetRangeText(spacedRange);
                 }
 
                 Vector3 f = base.transform.forward;
@@ -132,16 +132,16 @@ namespace MelteRen
                 float angleDeg = Vector3.Angle(Vector3.ProjectOnPlane(f, Vector3.up), f);
                 if (f.y < 0f) angleDeg = -angleDeg;
 
-                string s3 = angleDeg.ToString("f0");
-                string outAngle = string.Empty;
+                string angleString = angleDeg.ToString("f0");
+                string spacedAngle = string.Empty;
                 int k;
-                for (k = 0; k < s3.Length; k++)
+                for (k = 0; k < angleString.Length; k++)
                 {
-                    outAngle += s3[k];
-                    if (k + 1 < s3.Length)
-                        outAngle += " ";
+                    spacedAngle += angleString[k];
+                    if (k + 1 < angleString.Length)
+                        spacedAngle += " ";
                 }
-                SetAngleText(outAngle);
+                SetAngleText(spacedAngle);
                 SetDisplaysActive(true);
 
                 ApplyAngleToChild();
@@ -259,8 +259,7 @@ namespace MelteRen
                 localLook = Quaternion.Inverse(AngleChild.parent.rotation) * worldLook;
             }
 
-            Vector3 e = localLook.eulerAngles;
-            float pitch = e.x;
+            float pitch = localLook.eulerAngles.x;
             // Maps 0..360 to signed pitch, so 350 becomes -10.
             if (pitch > 180f) pitch -= 360f;
 
