@@ -155,9 +155,8 @@ namespace MelteRen
 
         private void ApplyEnvironmentDither<T>() where T : Renderer
         {
-            foreach (T renderer in FindObjectsOfType<T>())
+            foreach (Renderer r in FindObjectsOfType<T>())
             {
-                Renderer r = renderer;
                 // The ContainsKey check keeps dither materials from being stored as originals.
                 if (m_categorized.Contains(r) || m_originalMaterials.ContainsKey(r))
                 {

@@ -76,8 +76,8 @@ namespace MelteRen
             float chamberVelocityMultiplier = (chamber != null) ? chamber.ChamberVelocityMultiplier : 1f;
             // Chamber-to-muzzle distance stands in for barrel length when working out the velocity
             // multiplier.
-            float cartridgeForwardOffset = (chamber != null) ? Vector3.Distance(chamber.transform.position, muzzle.position) : 0f;
-            float chamberVelocityMultiplierFromBarrel = (chamber != null) ? AM.GetChamberVelMult(chamber.RoundType, cartridgeForwardOffset) : 1f;
+            float barrelLength = (chamber != null) ? Vector3.Distance(chamber.transform.position, muzzle.position) : 0f;
+            float chamberVelocityMultiplierFromBarrel = (chamber != null) ? AM.GetChamberVelMult(chamber.RoundType, barrelLength) : 1f;
 
             data.MuzzleVelocity = projectile.MuzzleVelocityBase * chamberVelocityMultiplier * chamberVelocityMultiplierFromBarrel;
             data.Mass = projectile.Mass;
@@ -109,9 +109,9 @@ namespace MelteRen
 
         private static float GetDragCoefficient(float velocityMS)
         {
-            // Converts m/s to the units the curve AM.BDCC is keyed on.
-            float velocityFps = velocityMS * 0.00291545f;
-            return AM.BDCC.Evaluate(velocityFps);
+            // Converts m/s to Mach (1 / 343 m/s), the units the curve AM.BDCC is keyed on.
+            float machNumber = velocityMS * 0.00291545f;
+            return AM.BDCC.Evaluate(machNumber);
         }
 
         private static Vector3 ApplyDrag(Vector3 velocity, float materialDensity, float mass, Vector3 dimensions, float deltaTime)
